@@ -36,9 +36,11 @@ namespace TlbImporter.Tests
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             Environment.CurrentDirectory = folder;
-            key = new RSACryptoServiceProvider(1024).ExportCspBlob(true);
             if (withKey)
+            {
+                key = new RSACryptoServiceProvider(1024).ExportCspBlob(true);
                 File.WriteAllBytes("KeyPair.snk", key);
+            }
             if (withServer)
                 File.WriteAllText("RtComTestServer.dll", "server");
             return folder;
