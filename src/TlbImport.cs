@@ -85,7 +85,8 @@ namespace TlbImporter
 			}
             // File.Open throws if KeyPair.snk is missing, so the null check below is never reached
             // with a null pair.
-            signingKeyPair = new StrongNameKeyPair(File.Open(commandLine,FileMode.Open,FileAccess.Read));                    
+            using (FileStream keyPairFile = File.Open(commandLine,FileMode.Open,FileAccess.Read))
+                signingKeyPair = new StrongNameKeyPair(keyPairFile);
             if (null == signingKeyPair)
             {
                 Trace.WriteLine("Failed to load KeyPair.snk");
@@ -122,9 +123,9 @@ namespace TlbImporter
             {
                 Trace.WriteLine("Failed to create COM Wrapper for " + COMLibrary + " \nException :" 
                      + e.Message);
+                return -1;
             }
 
-            // Save failures are only traced, so 0 is returned even when no assembly was written.
             return 0;
         }
 

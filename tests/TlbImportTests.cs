@@ -29,8 +29,7 @@ namespace TlbImporter.Tests
             Environment.SetEnvironmentVariable("RATL_RTHOME", null);
         }
 
-        // A fresh folder as the current directory: the code leaves KeyPair.snk open, so each
-        // folder's key file opens once per process.
+        // A fresh folder as the current directory, so no test sees another's files.
         private string EnterFolder(bool withKey, bool withServer)
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -63,6 +62,7 @@ namespace TlbImporter.Tests
             Assert.Equal(new Version(1, 0, 0, 0), written.Version);
             byte[] publicKey = new StrongNameKeyPair(key).PublicKey;
             Assert.Equal(publicKey, written.GetPublicKey());
+            Assert.Equal(key, File.ReadAllBytes("KeyPair.snk"));
         }
 
         [Fact]
@@ -92,7 +92,7 @@ namespace TlbImporter.Tests
 
             folder = EnterFolder(withKey: true, withServer: true);
             Directory.CreateDirectory("out");
-            Assert.Equal(0, TlbImport.CreateCOMWrapper(Path.Combine(folder, "RtComTestServer.dll"),
+            Assert.Equal(-1, TlbImport.CreateCOMWrapper(Path.Combine(folder, "RtComTestServer.dll"),
                 Path.Combine("out", "TMSCOMSERVERLib.dll"), "1.0.0.0"));
             Assert.Contains("Failed to create COM Wrapper", trace.ToString());
             AssertNoAssembly(folder);
