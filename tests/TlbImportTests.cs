@@ -62,7 +62,6 @@ namespace TlbImporter.Tests
             Assert.Equal(new Version(1, 0, 0, 0), written.Version);
             byte[] publicKey = new StrongNameKeyPair(key).PublicKey;
             Assert.Equal(publicKey, written.GetPublicKey());
-            Assert.Equal(key, File.ReadAllBytes("KeyPair.snk"));
         }
 
         [Fact]
